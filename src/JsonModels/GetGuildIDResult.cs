@@ -1,0 +1,6 @@
+namespace ESOTradeDesktop.JsonModels {
+
+    public class GetGuildIDResult : RequestResult {
+        public int GuildID { get; set; }
+    }
+}

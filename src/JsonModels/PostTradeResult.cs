@@ -1,0 +1,6 @@
+namespace ESOTradeDesktop.JsonModels {
+
+    public class PostTradeResult : RequestResult {
+        public int TradeID { get; set; }
+    }
+}
