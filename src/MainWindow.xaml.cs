@@ -12,6 +12,14 @@ using ESOTradeDesktop.WPF.MVVM;
 
 namespace ESOTradeDesktop
 {
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+    }
+
     class MainWindowViewModel : ViewModelBase
     {
         public ObservableCollection<ConsoleMessage> ConsoleMessages { get; private set; }
