@@ -7,8 +7,8 @@ namespace ESOTradeDesktop
 {
     public static class Constants
     {
-        private static readonly Uri EUSiteUri = new Uri("https://eu.market-site.example");
-        private static readonly Uri NASiteUri = new Uri("https://us.market-site.example");
+        private static readonly Uri EUSiteUri = new Uri(Properties.Settings.Default.EUSiteUri);
+        private static readonly Uri NASiteUri = new Uri(Properties.Settings.Default.NASiteUri);
 
         public static readonly string SavedVariableDirectory;
         public static readonly string ApplicationName;

@@ -93,5 +93,23 @@ namespace ESOTradeDesktop.Properties {
                 this["HideAfterAutoStart"] = value;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://us.market-site.example")]
+        public string NASiteUri {
+            get {
+                return ((string)(this["NASiteUri"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://eu.market-site.example")]
+        public string EUSiteUri {
+            get {
+                return ((string)(this["EUSiteUri"]));
+            }
+        }
     }
 }

@@ -8,9 +8,9 @@ namespace ESOTradeDesktop.Tests
 {
     public class MatchingTests
     {
-        private static ESOTradeEntry Entry(int guildID, long uid, int amount, int price, long? id = null, string name = null)
+        internal static ESOTradeEntry Entry(int guildID, long uid, int amount, int price, long? id = null, string name = null, int? itemID = 1)
         {
-            var item = new ESOItem { UID = uid, Name = name };
+            var item = new ESOItem { UID = uid, Name = name, ID = itemID };
             return new ESOTradeEntry { ID = id, GuildID = guildID, TradeAsset = new ESOTradeAsset { Item = item, Amount = amount, TotalPrice = price } };
         }
 

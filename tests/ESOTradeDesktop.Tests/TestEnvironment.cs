@@ -1,16 +1,21 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using ESOTradeDesktop.Properties;
 
 namespace ESOTradeDesktop.Tests
 {
     /// <summary>
     /// Lays out the add-on tree that Constants expects around the working directory (the client
-    /// folder three levels below SavedVariables) before Constants is first used.
+    /// folder three levels below SavedVariables), and points the site addresses at a free port on
+    /// this machine for the market site stand-in, before Constants is first used.
     /// </summary>
     internal static class TestEnvironment
     {
         public static readonly string SavedVariablePath;
+        public static readonly int SitePort;
 
         static TestEnvironment()
         {
@@ -21,6 +26,12 @@ namespace ESOTradeDesktop.Tests
             SavedVariablePath = Path.Combine(root, "SavedVariables", "TamrielTradeCentre.lua");
             File.WriteAllText(SavedVariablePath, SavedVars.Text(Util.UtcDateTimeToTimeStamp(DateTime.UtcNow)));
             Environment.CurrentDirectory = clientDirectory;
+
+            var portFinder = new TcpListener(IPAddress.Loopback, 0);
+            portFinder.Start();
+            SitePort = ((IPEndPoint)portFinder.LocalEndpoint).Port;
+            portFinder.Stop();
+            Settings.Default["NASiteUri"] = Settings.Default["EUSiteUri"] = "http://localhost:" + SitePort;
             RuntimeHelpers.RunClassConstructor(typeof(Constants).TypeHandle);
         }
 
