@@ -270,8 +270,6 @@ namespace Lua
                 return type.IsValueType ? Activator.CreateInstance(type) : null;
 
             type = Nullable.GetUnderlyingType(type) ?? type;
-            if (type == typeof(object))
-                return value;
 
             if (type.IsEnum) {
                 if (value is string name)
