@@ -53,10 +53,11 @@ namespace ESOTradeDesktop
                 return ServerRegion.Unknown;
 
             var content = ReadFile(path);
-            if (content.IndexOf("{") == -1)
+            int tableStart = content.IndexOf("{");
+            if (tableStart == -1)
                 return ServerRegion.Unknown;
 
-            var savedVarModel = new Lua.LuaSerializer().Deserialize<SavedVarModel>(content.Substring(content.IndexOf("{")));
+            var savedVarModel = new Lua.LuaSerializer().Deserialize<SavedVarModel>(content.Substring(tableStart));
             if (savedVarModel.Default != null) {
                 foreach (var account in savedVarModel.Default.Values) {
                     if (account.AccountWide != null && account.AccountWide.ServerRegion != ServerRegion.Unknown)

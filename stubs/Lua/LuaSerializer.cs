@@ -77,8 +77,9 @@ namespace Lua
                 return ReadTable();
             if (c == '"' || c == '\'')
                 return ReadQuotedString();
-            if (c == '[' && LongBracketLevel() >= 0)
-                return ReadLongString(LongBracketLevel());
+            int level = LongBracketLevel();
+            if (level >= 0)
+                return ReadLongString(level);
             if (c == '-' || c == '.' || char.IsDigit(c))
                 return ReadNumber();
             string word = ReadName();
