@@ -236,6 +236,7 @@ namespace ESOTradeDesktop
         {
             IsLoggedIn = false;
             this._hasRetrievedAllCurrentListings = false;
+            Web.HTTPService.BearerToken = null;
             Properties.Settings.Default.AccessToken = null;
             Properties.Settings.Default.Save();
             this.LoginStatusChanged?.Invoke(this, false);
@@ -449,6 +450,7 @@ namespace ESOTradeDesktop
             try
             {
                 TTCAPI.PostAutoRecordedEntry(entryModels);
+                Properties.Settings.Default.LatestAutoRecordDiscoverUnixTime = Math.Max(entryModels.Max(x => x.DiscoverUnixTime), Properties.Settings.Default.LatestAutoRecordDiscoverUnixTime);
                 foreach (var entry in entryModels)
                 {
                     SendMessage(string.Format(StringResource.MsgPostTradeSuccess, entry.TradeAsset.Item.Name), MessageType.Success);
@@ -471,7 +473,6 @@ namespace ESOTradeDesktop
                 SendMessage(string.Format(StringResource.MsgPostTradeFail), MessageType.Error);
                 Util.LogError(ex);
             }
-            Properties.Settings.Default.LatestAutoRecordDiscoverUnixTime = Math.Max(entryModels.Max(x => x.DiscoverUnixTime), Properties.Settings.Default.LatestAutoRecordDiscoverUnixTime);
             UpdateStatus(StringResource.Ready);
         }
 
@@ -655,7 +656,7 @@ namespace ESOTradeDesktop
 
                             uploadingAutoRecordEntries = uploadingAutoRecordEntries.OrderBy(x => x.DiscoverUnixTime).ToList();
                             batchCount = (int)Math.Ceiling((float)uploadingAutoRecordEntries.Count / 100);
-                            isModified = batchCount > 0;
+                            isModified = isModified || batchCount > 0;
                             for (int i = 0; i < batchCount; i++)
                             {
                                 if (_isStopping)

@@ -314,7 +314,7 @@ namespace ESOTradeDesktop.JsonModels
                 {
                     APIAutoRecordEntryModel apiNode = new APIAutoRecordEntryModel(luaNode, playerName, guildID, guildName, autoGuildLuaNode.KioskLocationID);
                     // The stored LatestAutoRecordDiscoverUnixTime marks the newest time already
-                    // handled, and the strict comparison stops a listing at exactly that time from
+                    // sent, and the strict comparison stops a listing at exactly that time from
                     // being sent again.
                     if (apiNode.DiscoverUnixTime > Properties.Settings.Default.LatestAutoRecordDiscoverUnixTime
                         && now <= apiNode.ExpireUnixTime

@@ -125,6 +125,7 @@ namespace ESOTradeDesktop.Tests
                 Assert.False(WELTERIXCmd.Instance.IsLoggedIn);
                 Assert.True(string.IsNullOrEmpty(Settings.Default.AccessToken));
                 Assert.False(status);
+                Assert.False(TTCAPI.GetIsUserAuthorizedToPost().IsLoggedIn);
             }
             finally {
                 WELTERIXCmd.Instance.LoginStatusChanged -= handler;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using ESOTradeDesktop.JsonModels;
 using ESOTradeDesktop.LuaModels;
 using ESOTradeDesktop.Properties;
@@ -49,6 +50,11 @@ namespace ESOTradeDesktop.Tests
 
             var latest = Settings.Default.LatestAutoRecordDiscoverUnixTime;
             try {
+                // No site listens while this class runs, so the post fails and the entry stays unsent.
+                typeof(WELTERIXCmd).GetMethod("PostAutoRecordedEntry", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(WELTERIXCmd.Instance, new object[] { entries });
+                Assert.Single(APIAutoRecordEntryModel.ParseListFromLua(guild, 8, "Market", new HashSet<ESOTradeEntry>()));
+
                 Settings.Default.LatestAutoRecordDiscoverUnixTime = _now - 60;
                 withoutItemID.Clear();
                 Assert.Empty(APIAutoRecordEntryModel.ParseListFromLua(guild, 8, "Market", withoutItemID));
