@@ -86,7 +86,7 @@ namespace ESOTradeDesktop
             SendMessage("WELTERIX localization google sheet (https://localization.example/sheet)");
             this._watcher = new FileSystemWatcher();
             this._watcher.Path = Constants.SavedVariableDirectory;
-            this._watcher.Filter = "TamrielTradeCentre.lua";
+            this._watcher.Filter = Constants.SavedVariableFileName;
             this._watcher.NotifyFilter = NotifyFilters.LastWrite;
             this._watcher.Changed += SavedVarFile_Changed;
             this._watcher.EnableRaisingEvents = true;
@@ -125,7 +125,7 @@ namespace ESOTradeDesktop
                 lock (((System.Collections.ICollection)this._messageBuffer).SyncRoot)
                 {
                     this._messageBuffer.Enqueue(str);
-                    if (this._messageBuffer.Count > 100)
+                    if (this._messageBuffer.Count > Constants.MessageListMaxCount)
                     {
                         this._messageBuffer.Dequeue();
                     }
@@ -297,7 +297,7 @@ namespace ESOTradeDesktop
                         }
 
                         File.Delete(Constants.PriceTablePath);
-                        foreach (string file in Directory.GetFiles(Constants.AddonDirectory, "ItemLookUpTable_*.lua"))
+                        foreach (string file in Directory.GetFiles(Constants.AddonDirectory, Constants.ItemLookUpTablePattern))
                         {
                             File.Delete(file);
                         }
@@ -580,7 +580,7 @@ namespace ESOTradeDesktop
 
         private void ParseAndUpload()
         {
-            var savedVariableFile = Path.Combine(Constants.SavedVariableDirectory, "TamrielTradeCentre.lua");
+            var savedVariableFile = Path.Combine(Constants.SavedVariableDirectory, Constants.SavedVariableFileName);
             if (!File.Exists(savedVariableFile))
             {
                 return;
@@ -617,7 +617,7 @@ namespace ESOTradeDesktop
                     {
                         LuaModels.AccountWideLuaModel accountModel = savedVarModel.Default[account].AccountWide;
                         SettingsLuaModel settings = accountModel.Settings;
-                        if (accountModel.ActualVersion < 10)
+                        if (accountModel.ActualVersion < Constants.MinSupportedSavedVarVersion)
                         {
                             continue;
                         }
@@ -655,7 +655,7 @@ namespace ESOTradeDesktop
                             }
 
                             uploadingAutoRecordEntries = uploadingAutoRecordEntries.OrderBy(x => x.DiscoverUnixTime).ToList();
-                            batchCount = (int)Math.Ceiling((float)uploadingAutoRecordEntries.Count / 100);
+                            batchCount = (int)Math.Ceiling((float)uploadingAutoRecordEntries.Count / Constants.PostBatchSize);
                             isModified = isModified || batchCount > 0;
                             for (int i = 0; i < batchCount; i++)
                             {
@@ -663,19 +663,19 @@ namespace ESOTradeDesktop
                                 {
                                     break;
                                 }
-                                PostAutoRecordedEntry(uploadingAutoRecordEntries.Skip(i * 100).Take(100));
+                                PostAutoRecordedEntry(uploadingAutoRecordEntries.Skip(i * Constants.PostBatchSize).Take(Constants.PostBatchSize));
                             }
 
                             if (unregisteredItemEntries.Count < uploadingAutoRecordEntries.Count() / 5 && accountModel.ClientCulture.ToLower() == "en")
                             {
-                                batchCount = (int)Math.Ceiling((float)unregisteredItemEntries.Count / 100);
+                                batchCount = (int)Math.Ceiling((float)unregisteredItemEntries.Count / Constants.PostBatchSize);
                                 for (int i = 0; i < batchCount; i++)
                                 {
                                     if (_isStopping)
                                     {
                                         break;
                                     }
-                                    UploadUnregisteredItemLinks(unregisteredItemEntries.Skip(i * 100).Take(100));
+                                    UploadUnregisteredItemLinks(unregisteredItemEntries.Skip(i * Constants.PostBatchSize).Take(Constants.PostBatchSize));
                                 }
                             }
                         }
@@ -759,17 +759,17 @@ namespace ESOTradeDesktop
                                 uploadingEntries.AddRange(parsedEntries);
                                 removingEntries.AddRange(oldEntries);
 
-                                int batchCount = (int)Math.Ceiling((float)removingEntries.Count / 100);
+                                int batchCount = (int)Math.Ceiling((float)removingEntries.Count / Constants.PostBatchSize);
                                 for (int i = 0; i < batchCount; i++)
                                 {
                                     if (_isStopping)
                                     {
                                         break;
                                     }
-                                    DeleteTrade(removingEntries.Skip(i * 100).Take(100));
+                                    DeleteTrade(removingEntries.Skip(i * Constants.PostBatchSize).Take(Constants.PostBatchSize));
                                 }
 
-                                batchCount = (int)Math.Ceiling((float)uploadingEntries.Count / 100);
+                                batchCount = (int)Math.Ceiling((float)uploadingEntries.Count / Constants.PostBatchSize);
                                 isModified = isModified || batchCount > 0;
                                 for (int i = 0; i < batchCount; i++)
                                 {
@@ -777,7 +777,7 @@ namespace ESOTradeDesktop
                                     {
                                         break;
                                     }
-                                    PostTrade(uploadingEntries.Skip(i * 100).Take(100));
+                                    PostTrade(uploadingEntries.Skip(i * Constants.PostBatchSize).Take(Constants.PostBatchSize));
                                 }
 
                                 foreach (var serverGuildInfo in serverGuildInfoDict.Values)
