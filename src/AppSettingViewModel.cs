@@ -70,7 +70,7 @@ namespace ESOTradeDesktop
             // folder follows the checkbox even if it was changed outside the app.
             if (AutoStartMethod == ESOTradeDesktop.AutoStartMethod.StartWithWindows) {
                 // When silent start is chosen, the shortcut is created with the "Silent" argument.
-                if (HideAfterAutoStart == true)
+                if (HideAfterAutoStart)
                     Util.CreateShortCut(Environment.SpecialFolder.Startup, "Silent");
                 else
                     Util.CreateShortCut(Environment.SpecialFolder.Startup);

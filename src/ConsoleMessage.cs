@@ -19,7 +19,7 @@ namespace ESOTradeDesktop
         }
 
         /// <summary>
-        /// Info and any other unlisted type fall through to the default light colour.
+        /// Normal and any other unlisted type fall through to the default light colour.
         /// </summary>
         public SolidColorBrush Color {
             get {

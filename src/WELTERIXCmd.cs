@@ -115,16 +115,16 @@ namespace ESOTradeDesktop
 
         private void SendMessage(string msg, MessageType msgType)
         {
-            var str = new ConsoleMessage(msg, msgType);
+            var message = new ConsoleMessage(msg, msgType);
             if (MessageReceived != null)
             {
-                MessageReceived.Invoke(this, str);
+                MessageReceived.Invoke(this, message);
             }
             else
             {
                 lock (((System.Collections.ICollection)this._messageBuffer).SyncRoot)
                 {
-                    this._messageBuffer.Enqueue(str);
+                    this._messageBuffer.Enqueue(message);
                     if (this._messageBuffer.Count > Constants.MessageListMaxCount)
                     {
                         this._messageBuffer.Dequeue();
@@ -432,7 +432,7 @@ namespace ESOTradeDesktop
             }
             catch (Exception ex)
             {
-                SendMessage(string.Format(StringResource.MsgDeleteTradeFail), MessageType.Error);
+                SendMessage(StringResource.MsgDeleteTradeFail, MessageType.Error);
                 Util.LogError(ex);
             }
 
@@ -464,13 +464,13 @@ namespace ESOTradeDesktop
                 }
                 else
                 {
-                    SendMessage(string.Format(StringResource.MsgPostTradeFail), MessageType.Error);
+                    SendMessage(StringResource.MsgPostTradeFail, MessageType.Error);
                     Util.LogError(ex);
                 }
             }
             catch (Exception ex)
             {
-                SendMessage(string.Format(StringResource.MsgPostTradeFail), MessageType.Error);
+                SendMessage(StringResource.MsgPostTradeFail, MessageType.Error);
                 Util.LogError(ex);
             }
             UpdateStatus(StringResource.Ready);
